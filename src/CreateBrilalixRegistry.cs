@@ -394,7 +394,7 @@ namespace BrilaLix.renviNo.Installer
 			{ 
 				string url = RegistryManager.Instance.Host + "/stats/enable_btstats";
 
-				string resp = HTTP.Client.Get(url, null, doCompress: false,
+				string resp = Client.Get(url, null, doCompress: false,
 						readWriteTimeOut: 2000, userAgent: "Android");
 				Logger.Info("enable_btStats response is {0}", resp);
 

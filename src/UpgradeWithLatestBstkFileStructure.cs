@@ -100,12 +100,12 @@ namespace BrilaLix.renviNo.Installer
             {
                 if (!hardDisk.Exists(part => part.Location == "SDCard.vdi"))
                 {
-                    HardDisk SDCard = new HardDisk();
-                    SDCard.Uuid = "{6efd17fd-926c-4337-b9c7-63b2003c4ae4}";
-                    SDCard.Location = "SDCard.vdi";
-                    SDCard.Format = "vdi";
-                    SDCard.Type = "Normal";
-                    hardDisk.Add(SDCard);
+                    HardDisk SDCardDisk = new HardDisk();
+                    SDCardDisk.Uuid = "{6efd17fd-926c-4337-b9c7-63b2003c4ae4}";
+                    SDCardDisk.Location = "SDCard.vdi";
+                    SDCardDisk.Format = "vdi";
+                    SDCardDisk.Type = "Normal";
+                    hardDisk.Add(SDCardDisk);
                 }
                 List<StorageController> storageController = bstkObject.Machine.StorageControllers.StorageController;
                 // The second storage controller holds the data and SD card devices; Find returns

@@ -473,7 +473,7 @@ namespace BrilaLix.renviNo.Installer
 		{
 			String vmManagerPath = Path.Combine(RegistryManager.Instance.InstallDir, "HD-VmManager.exe");
 
-			RunCommand.RunCmd(vmManagerPath, "upgradeinstance");
+			Utils.RunCmd(vmManagerPath, "upgradeinstance", null);
 		}
 
 		#endregion General Helpers
