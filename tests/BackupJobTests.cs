@@ -58,9 +58,10 @@ public class BackupJobTests : InstallerTest
 	}
 
 	[Fact]
-	public void UserInfoAndCodes_SurviveAReinstall()
+	public void GuidUserInfoAndCodes_SurviveAReinstall()
 	{
-		RegistryManager.Instance.VmList = new[] { "Android" };
+		Assert.True(RunRegistryJob());
+		string guid = (string)Value("", "UserGuid");
 		RegistryManager.Instance.mVmKeys["Android"].BootParameters = "ROOT=/dev/sda1 caCode=7 pcode=pp caSelector=cs GlTransport=3";
 		RegistryManager.Instance.RegisteredEmail = "user@example.com";
 		RegistryManager.Instance.Token = "secret";
@@ -70,6 +71,8 @@ public class BackupJobTests : InstallerTest
 
 		Assert.True(RunRegistryJob());
 
+		Assert.Equal(guid, Value("", "UserGuid"));
+		Assert.False(Properties.IsNewGuid);
 		Assert.Equal("user@example.com", Value("", "RegisteredEmail"));
 		Assert.Equal("secret", Value("", "Token"));
 		Assert.Equal(1, Value("", "IsPremium"));
