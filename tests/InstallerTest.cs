@@ -46,7 +46,7 @@ public abstract class InstallerTest : IDisposable
 		Registry.CurrentUser.DeleteSubKeyTree(RegistryManager.Instance.BaseKeyPath, false);
 		Registry.ClassesRoot.DeleteSubKeyTree(Strings.ApkHandlerBaseKeyName, false);
 		File.Delete(Path.Combine(Path.GetTempPath(), Strings.UserInfoBackupFileName));
-		File.Delete(Path.Combine(Path.GetTempPath(), "BrilaLixCodes.txt"));
+		File.Delete(Path.Combine(Path.GetTempPath(), BSData.CodesBackupFileName));
 	}
 
 	/// <summary>
