@@ -233,7 +233,7 @@ namespace BrilaLix.renviNo.Installer
 					if (installerProperties.IsPartialUpgrade)
 					{
 						Logger.Info("Making partial upgrade block device 4");
-						string partialUpdatePath = Path.Combine(Strings.GetBstAndroidDir("Androi"), "Update.vdi");
+						string partialUpdatePath = Path.Combine(Strings.GetBstAndroidDir("Android"), "Update.vdi");
 						RegistryManager.Instance.mVmKeys[vm].BlockDevice4Name = "sde1";
 						RegistryManager.Instance.mVmKeys[vm].BlockDevice4Path = partialUpdatePath;
 					}

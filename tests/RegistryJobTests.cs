@@ -69,6 +69,7 @@ public class RegistryJobTests : InstallerTest
 		Assert.Equal("sdd1", Value(@"\Guests\Android_1", "BlockDevice3Name"));
 		Assert.EndsWith("SDCard.vdi", (string)Value(@"\Guests\Android_1", "BlockDevice3Path"));
 		Assert.Equal("sde1", Value(@"\Guests\Android_1", "BlockDevice4Name"));
+		Assert.Equal(Path.Combine(Properties.DataDir + "\\", "Android", "Update.vdi"), Value(@"\Guests\Android_1", "BlockDevice4Path"));
 		Assert.Equal(1, Value("", "IsUpgrade"));
 	}
 
