@@ -421,7 +421,7 @@ namespace BrilaLix.renviNo.Installer
 			{
 				string productName = Strings.ProductDisplayName;
 				string regPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
-				string val = Path.Combine(this.installerProperties.InstallDir, "HD-Agent.exe");
+				string val = "\"" + Path.Combine(this.installerProperties.InstallDir, "HD-Agent.exe") + "\"";
 				string keyName = string.Format("{0} Agent", productName);
 				// The Run key under the current user starts the agent at logon for this user only.
 				RegistryKey key = Registry.CurrentUser.CreateSubKey(regPath);
@@ -459,8 +459,8 @@ namespace BrilaLix.renviNo.Installer
 			using (RegistryKey regKey = Registry.ClassesRoot.CreateSubKey(baseKey + @"\Shell\open\command"))
 			{
 				string assemblyExe = Path.Combine(this.installerProperties.InstallDir, "HD-ApkHandler.exe");
-				// The executable path is not quoted, only the package argument "%1".
-				string val = string.Format("{0} \"%1\"", assemblyExe);
+				// Both the executable path and the package argument "%1" are quoted, as either may hold spaces.
+				string val = string.Format("\"{0}\" \"%1\"", assemblyExe);
 				regKey.SetValue("", val);
 			}
 			Logger.Info("SetApkHanderOpenWithRegistry end");

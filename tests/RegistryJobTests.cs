@@ -46,11 +46,11 @@ public class RegistryJobTests : InstallerTest
 
 		using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
 		{
-			Assert.Equal(Path.Combine(Properties.InstallDir, "HD-Agent.exe"), run.GetValue("BrilaLix Agent"));
+			Assert.Equal("\"" + Path.Combine(Properties.InstallDir, "HD-Agent.exe") + "\"", run.GetValue("BrilaLix Agent"));
 		}
 		using (RegistryKey command = Registry.ClassesRoot.OpenSubKey(@".apk\Shell\open\command"))
 		{
-			Assert.Equal(Path.Combine(Properties.InstallDir, "HD-ApkHandler.exe") + " \"%1\"", command.GetValue(""));
+			Assert.Equal("\"" + Path.Combine(Properties.InstallDir, "HD-ApkHandler.exe") + "\" \"%1\"", command.GetValue(""));
 		}
 	}
 
