@@ -225,8 +225,9 @@ namespace BrilaLix.renviNo.Installer
 
 					if (installerProperties.IsUpgradeScenario && installerProperties.IsSDCardPresent)
 					{
+						RegistryManager.Instance.mVmKeys[vm].BlockDevice2Path = dataInst + "SDCard" + ".vdi";
 						RegistryManager.Instance.mVmKeys[vm].BlockDevice3Name = "sdd1";
-						RegistryManager.Instance.mVmKeys[vm].BlockDevice3Path = dataInst + "SDCard" + ".vdi";
+						RegistryManager.Instance.mVmKeys[vm].BlockDevice3Path = dataInst + "Prebundled" + ".vdi";
 
 					}
 

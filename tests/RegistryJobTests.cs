@@ -66,8 +66,10 @@ public class RegistryJobTests : InstallerTest
 		string boot = BootParameters("Android_1");
 		Assert.StartsWith("ROOT=/dev/sda1 SRC=/android DATA=/dev/sdb1 SDCARD=/dev/sdc1  PREBUNDLEDAPPSFS=/dev/sdd1 ", boot);
 		Assert.EndsWith(" UPGRADE=/dev/sde1 GlTransport=3", boot);
+		// The block devices match the boot line: the SD card on sdc1, the prebundled apps on sdd1.
+		Assert.EndsWith("SDCard.vdi", (string)Value(@"\Guests\Android_1", "BlockDevice2Path"));
 		Assert.Equal("sdd1", Value(@"\Guests\Android_1", "BlockDevice3Name"));
-		Assert.EndsWith("SDCard.vdi", (string)Value(@"\Guests\Android_1", "BlockDevice3Path"));
+		Assert.EndsWith("Prebundled.vdi", (string)Value(@"\Guests\Android_1", "BlockDevice3Path"));
 		Assert.Equal("sde1", Value(@"\Guests\Android_1", "BlockDevice4Name"));
 		Assert.Equal(Path.Combine(Properties.DataDir + "\\", "Android", "Update.vdi"), Value(@"\Guests\Android_1", "BlockDevice4Path"));
 		Assert.Equal(1, Value("", "IsUpgrade"));
