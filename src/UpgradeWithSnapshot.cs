@@ -32,13 +32,13 @@ namespace BrilaLix.renviNo.Installer
 				// upgraded from its bstk files.
 				if (IsUpgradeFromSparseFs(Path.Combine(installerProperties.BackupDataDir, "Android")))
 				{
-					// Images go to DefaultDataDir on a Tw upgrade and to DataDir otherwise. The
-					// same choice is made for every new VM path below.
+					// Images and the manager file go to DefaultDataDir on a Tw upgrade and to
+					// DataDir otherwise. The same choice is made for every new VM path below.
 					ConvertSparseFsToVdiIfExists(
 						installerProperties.BackupDataDir,
 						installerProperties.IsTwUpgrade ? installerProperties.DefaultDataDir : installerProperties.DataDir);
 					BrilalixServices brilalixServices = new BrilalixServices(installerProperties);
-					if (!brilalixServices.InstallVirtualBoxConfig(installerProperties.DataDir))
+					if (!brilalixServices.InstallVirtualBoxConfig(installerProperties.IsTwUpgrade ? installerProperties.DefaultDataDir : installerProperties.DataDir))
 					{
 						Logger.Info("Could not copy bstkglobal.xml.in into bstkglobal.xml file while upgrading from ONLY LEGACY users");
 						return false;

@@ -81,9 +81,17 @@ public class UpgradeJobTests : InstallerTest
 		Assert.Contains("upgradeinstance", EngineLog("HD-VmManager"));
 	}
 
-	[Fact]
-	public void UpgradeSnapshot_FromSparseFs_ConvertsImagesAndMakesManagerFile()
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void UpgradeSnapshot_FromSparseFs_ConvertsImagesAndMakesManagerFile(bool twUpgrade)
 	{
+		// A Tw upgrade writes to the default data folder, not to the data folder of the settings.
+		Properties.IsTwUpgrade = twUpgrade;
+		if (twUpgrade)
+		{
+			Properties.DataDir = Path.Combine(Root, "Custom");
+		}
 		foreach (string image in new[] { "Data", "SDCard" })
 		{
 			string sparseFs = Path.Combine(Properties.BackupDataDir, "Android", image + ".sparsefs");
@@ -93,6 +101,7 @@ public class UpgradeJobTests : InstallerTest
 		}
 
 		Assert.True(new UpgradeWithSnapshot().HandleUpgrade(Properties));
+		Properties.DataDir = Properties.DefaultDataDir;
 
 		Assert.Equal("Data part 0, part 1", File.ReadAllText(DataFile(@"Android\Data.vdi")));
 		Assert.Equal("SDCard part 0, part 1", File.ReadAllText(DataFile(@"Android\SDCard.vdi")));
