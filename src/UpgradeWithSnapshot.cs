@@ -801,7 +801,7 @@ namespace BrilaLix.renviNo.Installer
 					{
 						// For this upgrade the destination keeps the stored path, with the
 						// Engine-less data dir replaced by DataDir in forward-slash form.
-						string modifiedFile = mInstallerProperties.DataDir.Replace("Engine", "").Replace('\\', '/');
+						string modifiedFile = mInstallerProperties.DataDir.Replace("Engine", "").Replace('\\', '/').TrimEnd('/');
 						string dataDir = mInstallerProperties.DataDir.Replace('\\', '/');
 						newVdiFileLocation = newVdiFileLocation.Replace(modifiedFile, dataDir);
 					}

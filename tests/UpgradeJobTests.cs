@@ -110,6 +110,26 @@ public class UpgradeJobTests : InstallerTest
 	}
 
 	[Fact]
+	public void UpgradeSnapshot_FromTheOldStructure_MovesARootedChildDiskUnderEngine()
+	{
+		// The old structure kept the VMs in the folder above Engine, the new data folder.
+		Properties.IsBgpUpgradeFromOldBs3Structure = true;
+		Properties.DataDir = Path.Combine(Root, "Engine");
+		Lay("NewVersion", Properties.DataDir);
+		Lay("SnapshotBackup", Properties.BackupDataDir);
+		string oldChild = Path.Combine(Root, "Android", "Snapshots", "d1.vdi");
+		string backupBstk = Path.Combine(Properties.BackupDataDir, "Android", "Android.bstk");
+		File.WriteAllText(backupBstk, File.ReadAllText(backupBstk).Replace("Snapshots/d1.vdi", oldChild));
+		// On this host a rooted old location is not mapped to the backup, so the child is laid where it points.
+		Directory.CreateDirectory(Path.GetDirectoryName(oldChild));
+		File.WriteAllText(oldChild, "old data child\n");
+
+		Assert.True(new UpgradeWithSnapshot().HandleUpgrade(Properties));
+
+		Assert.Equal("old data child\n", File.ReadAllText(DataFile("Android", "Snapshots", "d1.vdi")));
+	}
+
+	[Fact]
 	public void UpgradeSnapshot_WithoutTheInstanceBstk_Fails()
 	{
 		Lay("SnapshotBackup", Properties.BackupDataDir);
