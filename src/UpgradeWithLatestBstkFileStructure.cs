@@ -352,11 +352,16 @@ namespace BrilaLix.renviNo.Installer
                 Directory.CreateDirectory(newvmPath);
             }
             string newAndroidBstkFile = Path.Combine(newvmPath, vm + ".bstk");
-            // An existing instance file in the new layout is kept; without one, the backup copy is
-            // required and the upgrade aborts if it is missing.
+            // An existing instance file in the new layout is kept; without one, the backup copy,
+            // "<vm>.bstk" or else the older name "Android.bstk", is required and the upgrade aborts
+            // if it is missing.
             if (!File.Exists(newAndroidBstkFile))
             {
                 string oldAndroidBstkFile = Path.Combine(oldVm, vm + ".bstk");
+                if (!File.Exists(oldAndroidBstkFile))
+                {
+                    oldAndroidBstkFile = Path.Combine(oldVm, "Android.bstk");
+                }
                 if (File.Exists(oldAndroidBstkFile))
                 {
                     File.Copy(oldAndroidBstkFile, newAndroidBstkFile);
@@ -633,12 +638,18 @@ namespace BrilaLix.renviNo.Installer
                 string fileName = Path.GetFileName(file);
                 // Base system images are left out so the new installation's copies are kept.
                 if (fileName == "fastboot.vdi" || fileName == "Root.vdi" || fileName == "Prebundled.vdi") continue;
+                // An instance file under the older name "Android.bstk" takes "<vm>.bstk", the name
+                // the manager file now gives it, unless the backup holds that name too.
+                if (fileName == "Android.bstk" && vmName != "Android" && !File.Exists(Path.Combine(srcPath, vmName + ".bstk")))
+                {
+                    fileName = vmName + ".bstk";
+                }
                 if (File.Exists(Path.Combine(destPath, fileName)))
                 {
                     File.Delete(Path.Combine(destPath, fileName));
                 }
 
-                File.Copy(file, Path.Combine(destPath, Path.GetFileName(file)), true);
+                File.Copy(file, Path.Combine(destPath, fileName), true);
             }
 
         }

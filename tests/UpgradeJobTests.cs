@@ -150,7 +150,9 @@ public class UpgradeJobTests : InstallerTest
 		Assert.Equal("old data\n", File.ReadAllText(DataFile(@"Android\Data.vdi")));
 		Assert.Equal("new root\n", File.ReadAllText(DataFile(@"Android\Root.vdi")));
 		Assert.Equal("old data 1\n", File.ReadAllText(DataFile(@"Android_1\Data.vdi")));
+		// The instance's Android.bstk takes the name the manager file gives it.
 		Assert.Contains("Android_1/Android_1.bstk", File.ReadAllText(DataFile(@"Manager\BstkGlobal.xml")));
+		Assert.True(File.Exists(DataFile(@"Android_1\Android_1.bstk")));
 	}
 
 	[Fact]
@@ -158,6 +160,8 @@ public class UpgradeJobTests : InstallerTest
 	{
 		Lay("FactoryDiskBackup", Properties.BackupDataDir);
 		Properties.IsSDCardPresent = true;
+		// The instance's file in the backup has the older name.
+		File.Move(Path.Combine(Properties.BackupDataDir, @"Android_1\Android_1.bstk"), Path.Combine(Properties.BackupDataDir, @"Android_1\Android.bstk"));
 
 		Assert.True(new UpgradeWithLatestBstkFileStructure().HandleUpgrade(Properties));
 
