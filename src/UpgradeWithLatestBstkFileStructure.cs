@@ -551,9 +551,15 @@ namespace BrilaLix.renviNo.Installer
                 newFileLoc = Path.Combine(mNewDefaultVmDir, Path.GetFileNameWithoutExtension(fileName) + "_0_" + (id) + Path.GetExtension(fileName));
             }
 
+            // A name already taken, as by another branch at the same depth, gets a counter, e.g.
+            // "Data_0_2_1.vdi".
+            string newFileLocWithoutExtension = Path.ChangeExtension(newFileLoc, null);
+            for (int n = 1; File.Exists(newFileLoc); n++)
+            {
+                newFileLoc = newFileLocWithoutExtension + "_" + n + Path.GetExtension(fileName);
+            }
+
             hardDisk.Location = newFileLoc;
-            // File.Copy without overwrite throws if the target already exists, so running this a
-            // second time against the same folder fails rather than replacing earlier copies.
             File.Copy(fileLoc, newFileLoc);
         }
 

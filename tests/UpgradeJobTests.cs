@@ -168,8 +168,9 @@ public class UpgradeJobTests : InstallerTest
 		HardDisk data = Load(@"Android\Android.bstk").Machine.MediaRegistry.HardDisks.HardDisk.Single(disk => disk.Location == "Data.vdi");
 		Assert.Equal("{d0}", data.Uuid);
 		Assert.Equal(new[] { DataFile("Android", "Data_0.vdi"), DataFile("Android_1", "Data_1.vdi") }, data.HardDisk1.Select(disk => disk.Location));
-		Assert.Equal(DataFile("Android", "Data_0_1.vdi"), data.HardDisk1[0].HardDisk1.Single().Location);
-		Assert.Equal("snapshot 2\n", File.ReadAllText(DataFile(@"Android\Data_0_1.vdi")));
+		// Two snapshots at the same depth take two names.
+		Assert.Equal(new[] { DataFile("Android", "Data_0_1.vdi"), DataFile("Android", "Data_0_1_1.vdi") }, data.HardDisk1[0].HardDisk1.Select(disk => disk.Location));
+		Assert.Equal("snapshot 3\n", File.ReadAllText(DataFile(@"Android\Data_0_1_1.vdi")));
 		Assert.Equal("instance data\n", File.ReadAllText(DataFile(@"Android_1\Data_1.vdi")));
 		Assert.Contains("internalcommands sethdparentuuid " + DataFile("Android_1", "Data.vdi") + " {d0}", EngineLog("BstkVMMgr"));
 		Assert.False(Directory.Exists(DataFile(@"Android\Snapshots")));
