@@ -93,10 +93,10 @@ namespace BrilaLix.renviNo.Installer
             string newAndroidBstkFile = Path.Combine(newvmPath, "Android.bstk.in");
             BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObject = GetVirtualBoxSerialisedObejct(newAndroidBstkFile);
             List<HardDisk> hardDisk = bstkObject.Machine.MediaRegistry.HardDisks.HardDisk;
-            // Runs only when the template has fewer than five registered disks; the SD card disk
-            // is added once, matched by its location, and the device already on port 2 is moved to
+            // Runs only when the template has fewer than five registered disks and none at
+            // SDCard.vdi; the SD card disk is added, and the device already on port 2 is moved to
             // port 3 so the new SD card can take port 2.
-            if (hardDisk.Count < 5)
+            if (hardDisk.Count < 5 && !hardDisk.Exists(part => part.Location == "SDCard.vdi"))
             {
                 if (!hardDisk.Exists(part => part.Location == "SDCard.vdi"))
                 {

@@ -184,4 +184,17 @@ public class UpgradeJobTests : InstallerTest
 		Assert.Contains("SDCard.vdi", Locations(template));
 		Assert.Equal(new[] { "0", "1", "3", "2" }, Ports(template.Machine.StorageControllers.StorageController[1]));
 	}
+
+	[Fact]
+	public void UpgradeBstk_TemplateThatHasTheSdCard_KeepsItsPorts()
+	{
+		Lay("FactoryDiskBackup", Properties.BackupDataDir);
+		Properties.IsSDCardPresent = true;
+		string template = DataFile(@"Android\Android.bstk.in");
+		File.WriteAllText(template, File.ReadAllText(template).Replace("{p9}\" location=\"Prebundled.vdi", "{s9}\" location=\"SDCard.vdi"));
+
+		Assert.True(new UpgradeWithLatestBstkFileStructure().HandleUpgrade(Properties));
+
+		Assert.Equal(new[] { "0", "1", "2" }, Ports(Load(@"Android\Android.bstk.in").Machine.StorageControllers.StorageController[1]));
+	}
 }
