@@ -520,6 +520,7 @@ namespace BrilaLix.renviNo.Installer
             catch (Exception ex)
             {
                 Logger.Error("Error in changing name " + ex.ToString());
+                throw;
             }
         }
 

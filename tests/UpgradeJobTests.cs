@@ -197,4 +197,15 @@ public class UpgradeJobTests : InstallerTest
 
 		Assert.Equal(new[] { "0", "1", "2" }, Ports(Load(@"Android\Android.bstk.in").Machine.StorageControllers.StorageController[1]));
 	}
+
+	[Fact]
+	public void UpgradeBstk_WhenAFactoryDiskChildCannotBeRenamed_Fails()
+	{
+		Lay("FactoryDiskBackup", Properties.BackupDataDir);
+		string bstk = Path.Combine(Properties.BackupDataDir, @"Android\Android.bstk");
+		File.WriteAllText(bstk, File.ReadAllText(bstk).Replace(DataFile("Android_1", "Data.vdi"), "Snapshots/d4.vdi"));
+		File.WriteAllText(Path.Combine(Properties.BackupDataDir, @"Android\Snapshots\d4.vdi"), "factory disk child\n");
+
+		Assert.False(new UpgradeWithLatestBstkFileStructure().HandleUpgrade(Properties));
+	}
 }
