@@ -98,15 +98,12 @@ namespace BrilaLix.renviNo.Installer
             // port 3 so the new SD card can take port 2.
             if (hardDisk.Count < 5 && !hardDisk.Exists(part => part.Location == "SDCard.vdi"))
             {
-                if (!hardDisk.Exists(part => part.Location == "SDCard.vdi"))
-                {
-                    HardDisk SDCardDisk = new HardDisk();
-                    SDCardDisk.Uuid = "{6efd17fd-926c-4337-b9c7-63b2003c4ae4}";
-                    SDCardDisk.Location = "SDCard.vdi";
-                    SDCardDisk.Format = "vdi";
-                    SDCardDisk.Type = "Normal";
-                    hardDisk.Add(SDCardDisk);
-                }
+                HardDisk SDCardDisk = new HardDisk();
+                SDCardDisk.Uuid = "{6efd17fd-926c-4337-b9c7-63b2003c4ae4}";
+                SDCardDisk.Location = "SDCard.vdi";
+                SDCardDisk.Format = "vdi";
+                SDCardDisk.Type = "Normal";
+                hardDisk.Add(SDCardDisk);
                 List<StorageController> storageController = bstkObject.Machine.StorageControllers.StorageController;
                 // The second storage controller holds the data and SD card devices; Find returns
                 // null if nothing is on port 2, and setting its port would then throw.
