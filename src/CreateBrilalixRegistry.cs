@@ -56,7 +56,7 @@ namespace BrilaLix.renviNo.Installer
 				// The version needs at least four dot-separated numeric parts, since indexes 0 to
 				// 3 are parsed below; fewer parts or a non-numeric part throws and CreateRegistry
 				// returns false.
-				string[] ShortVersion = Strings.Version.Split('.');
+				string[] versionParts = Strings.Version.Split('.');
 				RegistryManager.Instance.InstallDir = installDir + "\\";
 				RegistryManager.Instance.DataDir = dataDir + "\\";
 				RegistryManager.Instance.UserDefinedDir = userDefinedDir;
@@ -64,10 +64,10 @@ namespace BrilaLix.renviNo.Installer
 
 				RegistryManager.Instance.InstallPlatform = "Desktop";
 				RegistryManager.Instance.Version = Strings.Version;
-				RegistryManager.Instance.VersionMajor = int.Parse(ShortVersion[0]);
-				RegistryManager.Instance.VersionMinor = int.Parse(ShortVersion[1]);
-				RegistryManager.Instance.VersionPatch = int.Parse(ShortVersion[2]);
-				RegistryManager.Instance.VersionBuild = int.Parse(ShortVersion[3]);
+				RegistryManager.Instance.VersionMajor = int.Parse(versionParts[0]);
+				RegistryManager.Instance.VersionMinor = int.Parse(versionParts[1]);
+				RegistryManager.Instance.VersionPatch = int.Parse(versionParts[2]);
+				RegistryManager.Instance.VersionBuild = int.Parse(versionParts[3]);
 				RegistryManager.Instance.UserGuid = userGuid;
 
 				RegistryManager.Instance.IsUpgrade = installerProperties.IsUpgradeScenario;
@@ -91,18 +91,16 @@ namespace BrilaLix.renviNo.Installer
 				RegistryManager.Instance.GlPlusTransportConfig = 3;
 				// This makes a network call with a 2000 ms timeout; any failure gives 0, so an
 				// unreachable host never stops registry creation.
-				int SendBotsCheckStats = IsSendBotsCheckStats();
-				RegistryManager.Instance.SendBotsCheckStats = SendBotsCheckStats;
+				RegistryManager.Instance.SendBotsCheckStats = IsSendBotsCheckStats();
 
 				RegistryManager.Instance.CurrentEngine = EngineState.Inactive.ToString(); 
 				Logger.Info("Setting engine preference to {0}",Oem.Instance.EnginePreference);
 				RegistryManager.Instance.EnginePreference = Oem.Instance.EnginePreference; 
 				RegistryManager.Instance.IsTimelineStatsEnabled = (int)TimelineStatsState.Disabled;
-				ulong nWindowsFeatures = Oem.Instance.WindowsOEMFeatures;
 				uint windowsFeaturesLow, windowsFeaturesHigh;
 				// The 64-bit OEM feature mask is split into two 32-bit halves because each half is
 				// stored as a separate int value.
-				Features.GetHighLowFeatures(nWindowsFeatures, out windowsFeaturesHigh, out windowsFeaturesLow);
+				Features.GetHighLowFeatures(Oem.Instance.WindowsOEMFeatures, out windowsFeaturesHigh, out windowsFeaturesLow);
 				RegistryManager.Instance.Features = (int)windowsFeaturesLow;
 				RegistryManager.Instance.FeaturesHigh = (int)windowsFeaturesHigh;
 
@@ -130,8 +128,6 @@ namespace BrilaLix.renviNo.Installer
 				}
 
 
-				string version = Strings.Version;
-				string OEM = Oem.Instance.OEM;
 				string lang = System.Globalization.CultureInfo.CurrentCulture.Name;
 				if(Features.IsFeatureEnabled(4194304ul))
 				{
@@ -157,7 +153,7 @@ namespace BrilaLix.renviNo.Installer
 				string androidFeatureBits = Oem.Instance.AndroidFeatureBits.ToString();
 
 				bootParams = string.Format("{0} VERSION={1} OEM={2} LANG={3} country={4} caCode={5} pcode={6} OEMFEATURES={7} DNS2={8} GUID={9}",
-					bootParams, version, OEM, lang, country, caCode, pCode, androidFeatureBits, dns2, userGuid);
+					bootParams, Strings.Version, Oem.Instance.OEM, lang, country, caCode, pCode, androidFeatureBits, dns2, userGuid);
 
 				if(!caSelector.Equals(""))
 				{
@@ -287,8 +283,8 @@ namespace BrilaLix.renviNo.Installer
 
 					RegistryManager.Instance.mVmKeys[vm].BstAndroidPort = androidPort;
 
-					RegistryManager.Instance.mVmKeys[vm].TriggerMemoryTrimThreshold = (uint)700;
-					RegistryManager.Instance.mVmKeys[vm].TriggerMemoryTrimTimerInterval = (uint)60000;
+					RegistryManager.Instance.mVmKeys[vm].TriggerMemoryTrimThreshold = 700;
+					RegistryManager.Instance.mVmKeys[vm].TriggerMemoryTrimTimerInterval = 60000;
 
 					//Setting resolution values
 					int windowWidth = 0, windowHeight = 0, guestWidth = 0, guestHeight = 0;
@@ -320,9 +316,9 @@ namespace BrilaLix.renviNo.Installer
 					RegistryManager.Instance.mVmKeys[vm].NetworkRedirectUdp12000 = udpPort;
 
 					// SHARED FOLDER SETTINGS
-					string loggsFolder = Path.Combine(dataDir, "UserData\\SharedFolder\\");
+					string sharedFolder = Path.Combine(dataDir, "UserData\\SharedFolder\\");
 					RegistryManager.Instance.mVmKeys[vm].SharedFolder0Name = "BstSharedFolder";
-					RegistryManager.Instance.mVmKeys[vm].SharedFolder0Path = loggsFolder;
+					RegistryManager.Instance.mVmKeys[vm].SharedFolder0Path = sharedFolder;
 					RegistryManager.Instance.mVmKeys[vm].SharedFolder0Writable = 1;
 
 					string myPictures = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
