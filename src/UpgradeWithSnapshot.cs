@@ -217,9 +217,9 @@ namespace BrilaLix.renviNo.Installer
 				}
 			}
 
-			string vmOrigFile = Path.Combine(newDir, vmName + ".bstk");
-			string vmDstFile = Path.Combine(newDir, vmName + ".bstk.orig");
-			WriteStreamToFile(vmOrigFile, vmDstFile, vBoxConfigNew);
+			string vmDstFile = Path.Combine(newDir, vmName + ".bstk");
+			string vmNewOrigBstkFile = Path.Combine(newDir, vmName + ".bstk.orig");
+			WriteStreamToFile(vmDstFile, vmNewOrigBstkFile, vBoxConfigNew);
 		}
 
 		private void ChangeStorageType(string newDir, string vmName)
@@ -254,9 +254,9 @@ namespace BrilaLix.renviNo.Installer
 				storageController.Insert(0, storageControllerIDE);
 			}
 
-			string vmOrigFile = Path.Combine(newDir, vmName + ".bstk");
-			string vmDstFile = Path.Combine(newDir, vmName + ".bstk.orig");
-			WriteStreamToFile(vmOrigFile, vmDstFile, vBoxConfigNew);
+			string vmDstFile = Path.Combine(newDir, vmName + ".bstk");
+			string vmNewOrigBstkFile = Path.Combine(newDir, vmName + ".bstk.orig");
+			WriteStreamToFile(vmDstFile, vmNewOrigBstkFile, vBoxConfigNew);
 		}
 
 		private void ChangeControllerPort(string androidDirNew, string vmName)
@@ -278,9 +278,9 @@ namespace BrilaLix.renviNo.Installer
 				}
 			}
 
-			string vmOrigFile = Path.Combine(androidDirNew, vmName + ".bstk");
-			string vmDstFile = Path.Combine(androidDirNew, vmName + ".bstk.orig");
-			WriteStreamToFile(vmOrigFile, vmDstFile, vBoxConfigNew);
+			string vmDstFile = Path.Combine(androidDirNew, vmName + ".bstk");
+			string vmNewOrigBstkFile = Path.Combine(androidDirNew, vmName + ".bstk.orig");
+			WriteStreamToFile(vmDstFile, vmNewOrigBstkFile, vBoxConfigNew);
 		}
 
 		private void CorrectAndroidBstkFileLocation(InstallerProperties installerProperties, String fileLocation)
@@ -464,9 +464,9 @@ namespace BrilaLix.renviNo.Installer
 				}
 			}
 
-			string vmOrigFile = Path.Combine(defaultAndroidDirNew, "Android.bstk");
-			string vmDstFile = Path.Combine(defaultAndroidDirNew, "Android.bstk.orig");
-			WriteStreamToFile(vmOrigFile, vmDstFile, bstk);
+			string vmDstFile = Path.Combine(defaultAndroidDirNew, "Android.bstk");
+			string vmNewOrigBstkFile = Path.Combine(defaultAndroidDirNew, "Android.bstk.orig");
+			WriteStreamToFile(vmDstFile, vmNewOrigBstkFile, bstk);
 		}
 
 		public void RunVmManagerUpgradeCommand()
@@ -511,9 +511,9 @@ namespace BrilaLix.renviNo.Installer
 			}
 			FileStream vsFile = File.OpenRead(filePath);
 			XmlSerializer xmlFormat = new XmlSerializer(typeof(InstallerUtils.VirtualBox));
-			InstallerUtils.VirtualBox rswStreamObject = (InstallerUtils.VirtualBox)xmlFormat.Deserialize(vsFile);
+			InstallerUtils.VirtualBox vBoxConfig = (InstallerUtils.VirtualBox)xmlFormat.Deserialize(vsFile);
 			vsFile.Close();
-			return rswStreamObject;
+			return vBoxConfig;
 		}
 
 		public VirtualBox GetVBoxManagerSerializedObject(string filePath)
@@ -528,9 +528,9 @@ namespace BrilaLix.renviNo.Installer
 			}
 			FileStream vsFile = File.OpenRead(filePath);
 			XmlSerializer xmlFormat = new XmlSerializer(typeof(VirtualBox));
-			VirtualBox rswStreamObject = (VirtualBox)xmlFormat.Deserialize(vsFile);
+			VirtualBox vmManagerXmlConfig = (VirtualBox)xmlFormat.Deserialize(vsFile);
 			vsFile.Close();
-			return rswStreamObject;
+			return vmManagerXmlConfig;
 		}
 
 		public void RemoveBootIso(string androidDirNew, string vmName)
@@ -568,9 +568,9 @@ namespace BrilaLix.renviNo.Installer
 				File.Delete(Path.Combine(androidDirNew, "Boot.iso"));
 			}
 
-			string vmOrigFile = Path.Combine(androidDirNew, vmName + ".bstk");
-			string vmDstFile = Path.Combine(androidDirNew, vmName + ".bstk.orig");
-			WriteStreamToFile(vmOrigFile, vmDstFile, vBoxConfigNew);
+			string vmDstFile = Path.Combine(androidDirNew, vmName + ".bstk");
+			string vmNewOrigBstkFile = Path.Combine(androidDirNew, vmName + ".bstk.orig");
+			WriteStreamToFile(vmDstFile, vmNewOrigBstkFile, vBoxConfigNew);
 		}
 
 		public void UpgradeRootAndPrebundledVdi(string dataDirOld, string dataDirNew, string vmName)
@@ -727,12 +727,12 @@ namespace BrilaLix.renviNo.Installer
 				{
 					if (attachedDevice.Port == "2" || attachedDevice.Port == "3")
 					{
-						List<AttachedDevice> attachedDevice1 = vBoxConfigNew.Machine.StorageControllers.StorageController[1].AttachedDevice;
-						for (i = 0; i < attachedDevice1.Count; i++)
+						List<AttachedDevice> attachedDeviceNew = vBoxConfigNew.Machine.StorageControllers.StorageController[1].AttachedDevice;
+						for (i = 0; i < attachedDeviceNew.Count; i++)
 						{
-							if (attachedDevice1[i].Port == (int.Parse(attachedDevice.Port) - 1).ToString())
+							if (attachedDeviceNew[i].Port == (int.Parse(attachedDevice.Port) - 1).ToString())
 							{
-								attachedDevice1[i].Image = attachedDevice.Image;
+								attachedDeviceNew[i].Image = attachedDevice.Image;
 							}
 						}
 					}
@@ -744,17 +744,17 @@ namespace BrilaLix.renviNo.Installer
 			{
 				// With two controllers the ports match one to one, and the whole old device entry
 				// replaces the new one.
-				foreach (AttachedDevice storageControllerOld in vBoxConfigOld.Machine.StorageControllers.StorageController[1].AttachedDevice)
+				foreach (AttachedDevice attachedDeviceOld in vBoxConfigOld.Machine.StorageControllers.StorageController[1].AttachedDevice)
 				{
-					if (storageControllerOld.Port == "1" || storageControllerOld.Port == "2")
+					if (attachedDeviceOld.Port == "1" || attachedDeviceOld.Port == "2")
 					{
-						List<AttachedDevice> storageControllerNew = vBoxConfigNew.Machine.StorageControllers.StorageController[1].AttachedDevice;
+						List<AttachedDevice> attachedDeviceNew = vBoxConfigNew.Machine.StorageControllers.StorageController[1].AttachedDevice;
 
-						for (i = 0; i < storageControllerNew.Count; i++)
+						for (i = 0; i < attachedDeviceNew.Count; i++)
 						{
-							if (storageControllerNew[i].Port == storageControllerOld.Port)
+							if (attachedDeviceNew[i].Port == attachedDeviceOld.Port)
 							{
-								storageControllerNew[i] = storageControllerOld;
+								attachedDeviceNew[i] = attachedDeviceOld;
 							}
 						}
 					}
