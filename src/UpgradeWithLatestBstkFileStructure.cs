@@ -107,7 +107,7 @@ namespace BrilaLix.renviNo.Installer
                 List<StorageController> storageController = bstkObject.Machine.StorageControllers.StorageController;
                 // The second storage controller holds the data and SD card devices; Find returns
                 // null if nothing is on port 2, and setting its port would then throw.
-                List<AttachedDevice> attachedDevice = (storageController[1].AttachedDevice);
+                List<AttachedDevice> attachedDevice = storageController[1].AttachedDevice;
                 AttachedDevice internalSDCard = attachedDevice.Find(part => part.Port == "2");
                 internalSDCard.Port = "3";
                 AttachedDevice SDCard = new AttachedDevice();
@@ -228,21 +228,21 @@ namespace BrilaLix.renviNo.Installer
             File.Copy(BoxManagerFileOld, BoxManagerFileNew, true);
             // Instance entries in the backup point at "Android.bstk" inside the instance folder;
             // they are rewritten to "<vm>.bstk" to match the file name used in the new layout.
-            string fileC = File.ReadAllText(BoxManagerFileNew);
+            string fileData = File.ReadAllText(BoxManagerFileNew);
             foreach (string vm in RegistryManager.Instance.VmList)
             {
                 if (!vm.Equals("Android", StringComparison.OrdinalIgnoreCase))
                 {
                     string srcBstk = Path.Combine(vm, "Android.bstk");
                     string dstBstk = Path.Combine(vm, vm + ".bstk");
-                    fileC = fileC.Replace(srcBstk, dstBstk);
+                    fileData = fileData.Replace(srcBstk, dstBstk);
                 }
             }
             // Written back as UTF-16, the same encoding the deserialising helpers convert files to
             // before reading them.
             using (StreamWriter outfile = new StreamWriter(BoxManagerFileNew, false, Encoding.Unicode))
             {
-                outfile.Write(fileC);
+                outfile.Write(fileData);
                 outfile.Flush();
             }
         }
@@ -528,8 +528,8 @@ namespace BrilaLix.renviNo.Installer
             // Takes the single character right after the last '_' in the disk's folder path as the
             // id, so only a one-character suffix survives; a folder with no '_' makes LastIndexOf
             // return -1 and the first character of the path is used instead.
-            string Id = ((vmPath).ElementAt(vmPath.LastIndexOf('_') + 1)).ToString();
-            newfileName = fileName + '_' + Id + Path.GetExtension(hardDisk.Location);
+            string id = vmPath.ElementAt(vmPath.LastIndexOf('_') + 1).ToString();
+            newfileName = fileName + '_' + id + Path.GetExtension(hardDisk.Location);
         }
 
         private void ChangeSnapshotsFileName(ref HardDisk hardDisk, bool defaultSnapshotCreated, string fileName, int id)
@@ -588,9 +588,9 @@ namespace BrilaLix.renviNo.Installer
                                 string args = "internalcommands sethdparentuuid \"" + hardDiskInternalList[k].Location + "\" " + hardDisk[i].Uuid;
                                 Utils.RunCmd(fileName, args, null);
 
-                                HardDisk temp = hardDiskInternalList[k];
-                                ChangeFileName(ref temp);
-                                hardDisk[i].HardDisk1.Add(temp);
+                                HardDisk childHardDisk = hardDiskInternalList[k];
+                                ChangeFileName(ref childHardDisk);
+                                hardDisk[i].HardDisk1.Add(childHardDisk);
                             }
                             // The factory-disk node is removed only after its children have been
                             // re-parented to the base disk and appended to its child list, so the
@@ -602,7 +602,7 @@ namespace BrilaLix.renviNo.Installer
                     }
                 }
             }
-            string newFilePath = Path.Combine(newDir, (vmName + ".bstk"));
+            string newFilePath = Path.Combine(newDir, vmName + ".bstk");
             WriteStreamToFile(newFilePath, bstkObject);
         }
 
