@@ -91,7 +91,7 @@ namespace BrilaLix.renviNo.Installer
         private void AddSdCardEntryInBstkTemplateFileIfNotPresent(string newvmPath)
         {
             string newAndroidBstkFile = Path.Combine(newvmPath, "Android.bstk.in");
-            BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObject = GetVirtualBoxSerialisedObejct(newAndroidBstkFile);
+            VirtualBox bstkObject = GetVirtualBoxSerialisedObejct(newAndroidBstkFile);
             List<HardDisk> hardDisk = bstkObject.Machine.MediaRegistry.HardDisks.HardDisk;
             // Runs only when the template has fewer than five registered disks and none at
             // SDCard.vdi; the SD card disk is added, and the device already on port 2 is moved to
@@ -251,8 +251,8 @@ namespace BrilaLix.renviNo.Installer
         {
             string newAndroidBstkFile = Path.Combine(newvmPath, "Android.bstk");
             string oldAndroidBstkFile = Path.Combine(oldVmPath, "Android.bstk");
-            BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObjectNew = GetVirtualBoxSerialisedObejct(newAndroidBstkFile);
-            BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObjectOld = GetVirtualBoxSerialisedObejct(oldAndroidBstkFile);
+            VirtualBox bstkObjectNew = GetVirtualBoxSerialisedObejct(newAndroidBstkFile);
+            VirtualBox bstkObjectOld = GetVirtualBoxSerialisedObejct(oldAndroidBstkFile);
             List<HardDisk> hardDiskNew = bstkObjectNew.Machine.MediaRegistry.HardDisks.HardDisk;
             List<HardDisk> hardDiskOld = bstkObjectOld.Machine.MediaRegistry.HardDisks.HardDisk;
 
@@ -301,8 +301,8 @@ namespace BrilaLix.renviNo.Installer
         {
             string newAndroidBstkFile = Path.Combine(newvmPath, "Android.bstk");
             string oldAndroidBstkFile = Path.Combine(oldVmPath, "Android.bstk");
-            BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObjectNew = GetVirtualBoxSerialisedObejct(newAndroidBstkFile);
-            BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObjectOld = GetVirtualBoxSerialisedObejct(oldAndroidBstkFile);
+            VirtualBox bstkObjectNew = GetVirtualBoxSerialisedObejct(newAndroidBstkFile);
+            VirtualBox bstkObjectOld = GetVirtualBoxSerialisedObejct(oldAndroidBstkFile);
             List<HardDisk> hardDiskNew = bstkObjectNew.Machine.MediaRegistry.HardDisks.HardDisk;
             List<HardDisk> hardDiskOld = bstkObjectOld.Machine.MediaRegistry.HardDisks.HardDisk;
 
@@ -397,8 +397,8 @@ namespace BrilaLix.renviNo.Installer
             string vmBstkFile = Path.Combine(newDataDir, Path.Combine(vm, vm + ".bstk"));
             string androidBstkFile = Path.Combine(newDataDir, Path.Combine("Android", "Android.bstk"));
 
-            BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObjectNew = GetVirtualBoxSerialisedObejct(androidBstkFile);
-            BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObjectVm = GetVirtualBoxSerialisedObejct(vmBstkFile);
+            VirtualBox bstkObjectNew = GetVirtualBoxSerialisedObejct(androidBstkFile);
+            VirtualBox bstkObjectVm = GetVirtualBoxSerialisedObejct(vmBstkFile);
 
             List<HardDisk> hardDiskVm = bstkObjectVm.Machine.MediaRegistry.HardDisks.HardDisk;
             // Instance files keep no disk registry entries of their own.
@@ -445,7 +445,7 @@ namespace BrilaLix.renviNo.Installer
         {
             Logger.Info("In MakingNewBstkTreeStructure");
             string oldBstkFilePath = Path.Combine(newDir, vmName + ".bstk");
-            BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObject = GetVirtualBoxSerialisedObejct(oldBstkFilePath);
+            VirtualBox bstkObject = GetVirtualBoxSerialisedObejct(oldBstkFilePath);
             List<HardDisk> hardDisk = bstkObject.Machine.MediaRegistry.HardDisks.HardDisk;
             for (int i = 0; i < hardDisk.Count; i++)
             {
@@ -565,7 +565,7 @@ namespace BrilaLix.renviNo.Installer
         {
             Logger.Info("In Removing factory disk");
             string oldBstkFilePath = Path.Combine(newDir, vmName + ".bstk");
-            BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObject = GetVirtualBoxSerialisedObejct(oldBstkFilePath);
+            VirtualBox bstkObject = GetVirtualBoxSerialisedObejct(oldBstkFilePath);
             List<HardDisk> hardDisk = bstkObject.Machine.MediaRegistry.HardDisks.HardDisk;
             for (int i = 0; i < hardDisk.Count; i++)
             {
@@ -700,7 +700,7 @@ namespace BrilaLix.renviNo.Installer
                         oldBstkPath = Path.Combine(backupDataDir, oldBstkFilePath);
                     }
                     Logger.Info("Old bstk file path : " + oldBstkPath);
-                    BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObject = GetVirtualBoxSerialisedObejct(oldBstkPath);
+                    VirtualBox bstkObject = GetVirtualBoxSerialisedObejct(oldBstkPath);
                     MachineEntry machineEntry = new MachineEntry();
                     machineEntry.Uuid = bstkObject.Machine.Uuid;
                     machineEntry.Src = Path.Combine(dataDir, newVmFilePath);
@@ -721,7 +721,7 @@ namespace BrilaLix.renviNo.Installer
             }
         }
 
-        public BrilaLix.renviNo.InstallerUtils.VirtualBox GetVirtualBoxSerialisedObejct(string filePath)
+        public VirtualBox GetVirtualBoxSerialisedObejct(string filePath)
         {
             try
             {
@@ -734,8 +734,8 @@ namespace BrilaLix.renviNo.Installer
                 Logger.Error("Failed to save file in unicode encoding... Err : " + ex.ToString());
             }
             FileStream bstkFileStream = File.OpenRead(filePath);
-            XmlSerializer bstkSerialiser = new XmlSerializer(typeof(BrilaLix.renviNo.InstallerUtils.VirtualBox));
-            BrilaLix.renviNo.InstallerUtils.VirtualBox bstkObject = (BrilaLix.renviNo.InstallerUtils.VirtualBox)bstkSerialiser.Deserialize(bstkFileStream);
+            XmlSerializer bstkSerialiser = new XmlSerializer(typeof(VirtualBox));
+            VirtualBox bstkObject = (VirtualBox)bstkSerialiser.Deserialize(bstkFileStream);
             bstkFileStream.Close();
             return bstkObject;
         }
@@ -757,7 +757,7 @@ namespace BrilaLix.renviNo.Installer
             return vmManagerXmlConfig;
         }
 
-        public void WriteStreamToFile(string newAndroidBstkFile, BrilaLix.renviNo.InstallerUtils.VirtualBox vBoxConfigNew)
+        public void WriteStreamToFile(string newAndroidBstkFile, VirtualBox vBoxConfigNew)
         {
             StringWriter writer = new StringWriter();
             XmlSerializer serialiser = new XmlSerializer(vBoxConfigNew.GetType());

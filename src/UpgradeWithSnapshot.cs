@@ -158,7 +158,7 @@ namespace BrilaLix.renviNo.Installer
 		{
 			// Removing fastboot.vdi entry from manager entry
 			string vmNewBstkFile = Path.Combine(newDir, vmName + ".bstk");
-			InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
+			VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
 
 			List<HardDisk> hardDiskList = vBoxConfigNew.Machine.MediaRegistry.HardDisks.HardDisk;
 			int i;
@@ -201,7 +201,7 @@ namespace BrilaLix.renviNo.Installer
 		{
 			// This makes sure of importing parameters accordingly, because importing parameter work in light like a <DVDImage></DVDImage> comes after <HARDDIsk></HARDDisk> 
 			string vmNewBstkFile = Path.Combine(newDir, vmName + ".bstk");
-			InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
+			VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
 			// Dropping DVDImages makes the serializer omit that element when the file is written
 			// back.
 			vBoxConfigNew.Machine.MediaRegistry.DVDImages = null;
@@ -226,7 +226,7 @@ namespace BrilaLix.renviNo.Installer
 		{
 			Logger.Info("Changing storage type from SCSI to SATA");
 			string vmNewBstkFile = Path.Combine(newDir, vmName + ".bstk");
-			InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
+			VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
 
 			List<StorageController> storageController = vBoxConfigNew.Machine.StorageControllers.StorageController;
 			// It is going to be only for backup
@@ -263,7 +263,7 @@ namespace BrilaLix.renviNo.Installer
 		{
 			Logger.Info("Changing storage controller ports from 1-4 to 0-3");
 			string vmNewBstkFile = Path.Combine(androidDirNew, vmName + ".bstk");
-			InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
+			VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
 			vBoxConfigNew.Machine.MediaRegistry.DVDImages = null;
 
 			// This expects controller 0 to hold the devices and port 0 to be freed already. For
@@ -423,7 +423,7 @@ namespace BrilaLix.renviNo.Installer
 						manifestBstkFile = Path.Combine(backupDataDir, vmOldName);
 					}
 					Logger.Info("Old bstk file path : " + manifestBstkFile);
-					InstallerUtils.VirtualBox bstkFile = GetVirtualBoxSerialisedObejct(manifestBstkFile);
+					VirtualBox bstkFile = GetVirtualBoxSerialisedObejct(manifestBstkFile);
 
 					MachineEntry manifestFileEntryObj = new MachineEntry();
 					manifestFileEntryObj.Uuid = bstkFile.Machine.Uuid;
@@ -439,7 +439,7 @@ namespace BrilaLix.renviNo.Installer
 		private void RemoveRootPrebundledFromStorageController(string defaultAndroidDirNew)
 		{
 			string androidBstkNew = Path.Combine(defaultAndroidDirNew, "Android.bstk");
-			InstallerUtils.VirtualBox bstk = GetVirtualBoxSerialisedObejct(androidBstkNew);
+			VirtualBox bstk = GetVirtualBoxSerialisedObejct(androidBstkNew);
 
 			List<StorageController> storageController = bstk.Machine.StorageControllers.StorageController;
 			List<AttachedDevice> attachedDevice = null;
@@ -497,7 +497,7 @@ namespace BrilaLix.renviNo.Installer
 			}
 		}
 
-		public InstallerUtils.VirtualBox GetVirtualBoxSerialisedObejct(string filePath)
+		public VirtualBox GetVirtualBoxSerialisedObejct(string filePath)
 		{
 			try
 			{
@@ -510,8 +510,8 @@ namespace BrilaLix.renviNo.Installer
 				Logger.Error("Failed to save file in unicode encoding... Err : " + ex.ToString());
 			}
 			FileStream vsFile = File.OpenRead(filePath);
-			XmlSerializer xmlFormat = new XmlSerializer(typeof(InstallerUtils.VirtualBox));
-			InstallerUtils.VirtualBox vBoxConfig = (InstallerUtils.VirtualBox)xmlFormat.Deserialize(vsFile);
+			XmlSerializer xmlFormat = new XmlSerializer(typeof(VirtualBox));
+			VirtualBox vBoxConfig = (VirtualBox)xmlFormat.Deserialize(vsFile);
 			vsFile.Close();
 			return vBoxConfig;
 		}
@@ -537,7 +537,7 @@ namespace BrilaLix.renviNo.Installer
 		{
 			Logger.Info("Removing Boot iso from program data and its entries in Android.bstk");
 			string androidBstkNew = Path.Combine(androidDirNew, vmName + ".bstk");
-			InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(androidBstkNew);
+			VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(androidBstkNew);
 			vBoxConfigNew.Machine.MediaRegistry.DVDImages = null;
 
 			// Removing entry of bootiso from storage controller
@@ -609,7 +609,7 @@ namespace BrilaLix.renviNo.Installer
 				}
 			}
 
-			InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
+			VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
 
 			// removing prebundle and root entry
 			List<HardDisk> hardDiskList = vBoxConfigNew.Machine.MediaRegistry.HardDisks.HardDisk;
@@ -665,7 +665,7 @@ namespace BrilaLix.renviNo.Installer
 			// first pass.
 			string vmNewBstkFile = Path.Combine(androidDirNew, vmName + ".bstk.orig");
 			Logger.Info("New bstk file path : " + vmNewBstkFile);
-			InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
+			VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(vmNewBstkFile);
 
 			string vmOldBstkFile = Path.Combine(androidDirOld, vmName + ".bstk");
 			// Older backups of a cloned VM may still name the file Android.bstk.
@@ -675,7 +675,7 @@ namespace BrilaLix.renviNo.Installer
 			}
 
 			Logger.Info("Old bstk file path : " + vmOldBstkFile);
-			InstallerUtils.VirtualBox vBoxConfigOld = GetVirtualBoxSerialisedObejct(vmOldBstkFile);
+			VirtualBox vBoxConfigOld = GetVirtualBoxSerialisedObejct(vmOldBstkFile);
 
 			List<HardDisk> hardDiskList = vBoxConfigNew.Machine.MediaRegistry.HardDisks.HardDisk;
 			int i;
@@ -836,7 +836,7 @@ namespace BrilaLix.renviNo.Installer
 		/// <summary>
 		/// Both files receive identical XML in UTF-16. Any existing file is deleted first.
 		/// </summary>
-		public void WriteStreamToFile(string newAndroidBstkFile, string newAndroidBstkOrigFile, InstallerUtils.VirtualBox vBoxConfigNew)
+		public void WriteStreamToFile(string newAndroidBstkFile, string newAndroidBstkOrigFile, VirtualBox vBoxConfigNew)
 		{
 			StringWriter textWriter = new StringWriter();
 			XmlSerializer xmlFormat = new XmlSerializer(vBoxConfigNew.GetType());
