@@ -26,19 +26,20 @@ namespace BrilaLix.renviNo.Installer
 			try
 			{
 				mInstallerProperties = installerProperties;
+				// Images, the manager file and every new VM path go to DefaultDataDir on a Tw upgrade
+				// and to DataDir otherwise.
+				string newDataDir = installerProperties.IsTwUpgrade ? installerProperties.DefaultDataDir : installerProperties.DataDir;
 
 				// The sparsefs path is taken only when both Data.sparsefs and SDCard.sparsefs
 				// exist in the backup's Android folder. Otherwise every VM in the registry list is
 				// upgraded from its bstk files.
 				if (IsUpgradeFromSparseFs(Path.Combine(installerProperties.BackupDataDir, "Android")))
 				{
-					// Images and the manager file go to DefaultDataDir on a Tw upgrade and to
-					// DataDir otherwise. The same choice is made for every new VM path below.
 					ConvertSparseFsToVdiIfExists(
 						installerProperties.BackupDataDir,
-						installerProperties.IsTwUpgrade ? installerProperties.DefaultDataDir : installerProperties.DataDir);
+						newDataDir);
 					BrilalixServices brilalixServices = new BrilalixServices(installerProperties);
-					if (!brilalixServices.InstallVirtualBoxConfig(installerProperties.IsTwUpgrade ? installerProperties.DefaultDataDir : installerProperties.DataDir))
+					if (!brilalixServices.InstallVirtualBoxConfig(newDataDir))
 					{
 						Logger.Info("Could not copy bstkglobal.xml.in into bstkglobal.xml file while upgrading from ONLY LEGACY users");
 						return false;
@@ -47,7 +48,7 @@ namespace BrilaLix.renviNo.Installer
 				else
 				{
 					// The manager file is copied or created before any VM is touched.
-					CopyVBoxManagerFile(installerProperties.BackupDataDir, installerProperties.IsTwUpgrade ? installerProperties.DefaultDataDir : installerProperties.DataDir);
+					CopyVBoxManagerFile(installerProperties.BackupDataDir, newDataDir);
 					string[] vmFolders = RegistryManager.Instance.VmList;
 					// The first pass rewrites every VM's bstk, removing the root, prebundled, boot
 					// iso and fastboot entries. Only then does the second pass move the user disks
@@ -55,7 +56,7 @@ namespace BrilaLix.renviNo.Installer
 					foreach (string vmName in vmFolders)
 					{
 						string backupAndroidDir = Path.Combine(installerProperties.BackupDataDir, vmName);
-						string newVmDir = Path.Combine(installerProperties.IsTwUpgrade ? installerProperties.DefaultDataDir : installerProperties.DataDir, vmName);
+						string newVmDir = Path.Combine(newDataDir, vmName);
 						if (!vmName.Equals("Android", StringComparison.OrdinalIgnoreCase))
 						{
 							// Non-Android VMs get their bstk copied from the backup here if it is
@@ -84,7 +85,7 @@ namespace BrilaLix.renviNo.Installer
 					foreach (string vmName in vmFolders)
 					{
 						string backupAndroidDir = Path.Combine(installerProperties.BackupDataDir, vmName);
-						string newVmDir = Path.Combine(installerProperties.IsTwUpgrade ? installerProperties.DefaultDataDir : installerProperties.DataDir, vmName);
+						string newVmDir = Path.Combine(newDataDir, vmName);
 						// UpgradeData reads the .bstk.orig written by the first pass as its
 						// starting point, so this loop must run after the first one.
 						UpgradeData(backupAndroidDir, newVmDir, vmName);
@@ -101,7 +102,7 @@ namespace BrilaLix.renviNo.Installer
 					}
 
 					RemoveRootPrebundledFromStorageController(
-						Path.Combine(installerProperties.IsTwUpgrade ? installerProperties.DefaultDataDir : installerProperties.DataDir, "Android"));
+						Path.Combine(newDataDir, "Android"));
 
 					// The manager upgrade command runs after all bstk and manager files are
 					// rewritten.
@@ -110,7 +111,7 @@ namespace BrilaLix.renviNo.Installer
 					// The service process is stopped before this last rewrite of Android.bstk.
 					Utils.KillProcessByName("BstkSVC");
 					string newVmName = "Android";
-					string fastBootNewDir = Path.Combine(installerProperties.IsTwUpgrade ? installerProperties.DefaultDataDir : installerProperties.DataDir, newVmName);
+					string fastBootNewDir = Path.Combine(newDataDir, newVmName);
 					ChangingFastbootVdiType(fastBootNewDir, newVmName);
 
 					InstallerUtils.InstallerUtils.UpdateMemory();
